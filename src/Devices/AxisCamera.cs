@@ -495,12 +495,12 @@ namespace SOLNOTEC.Devices
                     isAvailable = http.Answered;
                     }
                 onConsole?.Invoke(string.Format("{0} setMute {1} => {2} (was {3})", Name, on, this.isOn, was));
-                // The owner is told after the lock is released, and ais runs even after a failure.
+                // The owner is told after the lock is released, and update runs even after a failure.
                 if (failure != null)
                     {
-                    Owner.ffv(failure);
+                    Owner.sendAlert(failure);
                     }
-                Owner.ais(this);
+                Owner.update(this);
                 }
             catch(Exception ex)
                 {
@@ -587,7 +587,7 @@ namespace SOLNOTEC.Devices
                 lock(sync)
                     {
                     var source = http.getString("/axis-cgi/eventinstance/geteventinstances.cgi", 1);
-                    token = http.Succeeded ? this.ffn(source) : string.Empty;
+                    token = http.Succeeded ? this.readToken(source) : string.Empty;
                     // Without a token no socket is made; a reopen is scheduled instead. The camera
                     // stays available only if it answered and did not refuse.
                     if (token == string.Empty)
@@ -718,7 +718,7 @@ namespace SOLNOTEC.Devices
                         }
                     if (topicListIndex >= SOLNOTECAxis.topicLists.Length - 1)
                         {
-                        Owner.ffv(string.Format("{0} rejected every topic subscription: {1}.", Name, envelope["result"]));
+                        Owner.sendAlert(string.Format("{0} rejected every topic subscription: {1}.", Name, envelope["result"]));
                         return;
                         }
                     topicListIndex++;
@@ -758,7 +758,7 @@ namespace SOLNOTEC.Devices
                     // Only a muted report raises "mute"; an unmute report raises nothing.
                     if (isTrue(message["muted"] ?? message["state"]))
                         {
-                        Owner.air(this, "mute");
+                        Owner.sendEvent(this, "mute");
                         }
                     return;
                     }
@@ -781,7 +781,7 @@ namespace SOLNOTEC.Devices
                     var on = isTrue(message["triggerData"] ?? message["state"]);
                     if (this.changed(string.Format("action-{0}", input), on))
                         {
-                        Owner.air(this, on ? SOLNOTECAxis.inputOn(input) : SOLNOTECAxis.inputOff(input));
+                        Owner.sendEvent(this, on ? SOLNOTECAxis.inputOn(input) : SOLNOTECAxis.inputOff(input));
                         }
                     }
                 }
@@ -796,7 +796,7 @@ namespace SOLNOTEC.Devices
             if (this.changed(trigger, active)
                 && active)
                 {
-                Owner.air(this, eventName);
+                Owner.sendEvent(this, eventName);
                 }
             }
         void updateMotion(string trigger, bool active)
@@ -840,11 +840,11 @@ namespace SOLNOTEC.Devices
             // triggerStates held.
             if (wasNew)
                 {
-                Owner.air(this, "motion");
+                Owner.sendEvent(this, "motion");
                 }
             if (wasMoving)
                 {
-                Owner.air(this, moving);
+                Owner.sendMotion(this, moving);
                 }
             }
         void clearTriggers()
@@ -865,7 +865,7 @@ namespace SOLNOTEC.Devices
                     }
                 this.setMotion(false);
                 }
-            Owner.air(this, false);
+            Owner.sendMotion(this, false);
             }
         bool changed(string trigger, bool active)
             {

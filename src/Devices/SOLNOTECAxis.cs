@@ -74,7 +74,7 @@ namespace SOLNOTEC.Devices
             onConsole = console;
             onConsole?.Invoke("SOLNOTECAxis.setConsole()");
             polling.onConsole = console;
-            foreach (AxisCamera camera in Cameras) { camera.ahu(console); }
+            foreach (AxisCamera camera in Cameras) { camera.setConsole(console); }
         }
 
         // Validate a single camera credential with Digest authentication over HTTPS.
@@ -150,10 +150,10 @@ namespace SOLNOTEC.Devices
                 {
                     foreach (AxisCamera camera in Cameras.Where(existing => existing.isValidated))             // keep cameras already validated
                     {
-                        camera.ahu(username, password);
+                        camera.authorise(username, password);
                         // Called only when the user name or password differs from the previous
                         // Link.
-                        if (changed) { camera.ahx(); }
+                        if (changed) { camera.discardEvents(); }
                     }
                     // Running under linkLock keeps discovery and reconcile from overlapping with
                     // poll().
@@ -163,7 +163,7 @@ namespace SOLNOTEC.Devices
                 // Dispose may have run during discovery; skip publishing and polling.
                 if (disposed) { return; }
                 foreach (AxisCamera camera in Cameras) { publish(camera); }
-                foreach (AxisCamera camera in Cameras.Where(existing => !existing.isValidated)) { camera.ffp(); }
+                foreach (AxisCamera camera in Cameras.Where(existing => !existing.isValidated)) { camera.openEvents(); }
                 isLinked = true;
                 isOnline = Cameras.Any(camera => camera.isAvailable);
                 update();                                                                           // error / connected tick semantics (controller)
@@ -227,12 +227,12 @@ namespace SOLNOTEC.Devices
             // Static entries pass an empty name, so they fall back to the endpoint match unless a
             // camera with an empty ID exists. The name is lowercased above before this comparison.
             lock (stateLock) { camera = cameras.FirstOrDefault(existing => existing.ID == name) ?? cameras.FirstOrDefault(existing => existing.matchesEndpoint(address, port)); }       // by camera name, else by endpoint
-            if (camera != null) { camera.ahu(name, address, port); return; }
+            if (camera != null) { camera.redirect(name, address, port); return; }
             String user, pass;
             // Snapshot taken under the lock because Link may replace the login concurrently.
             lock (stateLock) { user = login; pass = loginPassword; }                                   // login is shared
             camera = create(name, address, port);
-            Boolean validated = camera.ahu(user, pass);
+            Boolean validated = camera.authorise(user, pass);
             AxisCamera match = null;                                                               // same platform already registered: reconcile/reject
             lock (stateLock)
             {
@@ -250,7 +250,7 @@ namespace SOLNOTEC.Devices
             camera.Dispose();
             // The duplicate is discarded, but the established camera takes the newer name, address
             // and port.
-            match?.ahu(name, address, port);                                                  // reconcile the established camera's name/address/port to the latest report
+            match?.redirect(name, address, port);                                                  // reconcile the established camera's name/address/port to the latest report
         }
 
         static Boolean isValidHostPort(String value)                                               // 'IPv4' | 'IPv4:port'
@@ -286,10 +286,10 @@ namespace SOLNOTEC.Devices
                         String before = camera.ToString();
                         Boolean wasRefused = camera.isRefused;
                         // Cameras that are refused or unavailable are revalidated directly.
-                        // Reachable ones first go through ahv() and are revalidated only when it
+                        // Reachable ones first go through poll() and are revalidated only when it
                         // fails.
-                        if (camera.isRefused || !camera.isAvailable) { camera.ahu(user, pass); } // unreachable cameras or invalid logins: validate again
-                        else if (!camera.ahv()) { camera.ahu(user, pass); }                   // reachable but failing: reauthenticate
+                        if (camera.isRefused || !camera.isAvailable) { camera.authorise(user, pass); } // unreachable cameras or invalid logins: validate again
+                        else if (!camera.poll()) { camera.authorise(user, pass); }                   // reachable but failing: reauthenticate
                         // A changed ToString() counts as a detail change worth an update.
                         if (before != camera.ToString()) { changed.Add(camera); }
                         // Only a transition into refusal counts, so a persistent refusal is
@@ -307,7 +307,7 @@ namespace SOLNOTEC.Devices
                 if (newlyRefused) { onError?.Invoke(SOLNOTEC.Support.SOLNOTECMessages.cAxisInvalidLogin + String.Join(SOLNOTEC.Support.SOLNOTECMessages.cCodeFeedbackDelimitor, Refused.Select(camera => camera.ToString())) + SOLNOTEC.Support.SOLNOTECMessages.cAxisWrongLogin);
                     onInvalidLogin?.Invoke(); }  // invalid login -> controller tickicon error
                 foreach (AxisCamera camera in Cameras) { publish(camera); }                          // publish cameras that became available
-                foreach (AxisCamera camera in Cameras.Where(existing => !existing.isValidated)) { camera.ffp(); } // still unvalidated after rediscovery: report
+                foreach (AxisCamera camera in Cameras.Where(existing => !existing.isValidated)) { camera.openEvents(); } // still unvalidated after rediscovery: report
                 isOnline = Cameras.Any(camera => camera.isAvailable);
             }
             catch (Exception ex) { onException?.Invoke(SOLNOTEC.Support.SOLNOTECMessages.cAxisPoll, ex); }
@@ -375,7 +375,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(String.Format(SOLNOTEC.Support.SOLNOTECMessages.cCameraNew, address, port));
             AxisCamera camera = new(this, name, address, port) { onException = onException };
-            camera.ahu(onConsole);
+            camera.setConsole(onConsole);
             return camera;
         }
 

@@ -15,7 +15,7 @@ using SOLNOTEC.Support;
 
 namespace SOLNOTEC.SDK.Axis.Platform
 {
-    public class Platform : CPLLCSDKPlatform
+    public partial class Platform : CPLLCSDKPlatform
     {
         private SOLNOTECAxis axCamera;
         /// <summary>
@@ -482,7 +482,7 @@ namespace SOLNOTEC.SDK.Axis.Platform
             string id = motion?.ID ?? string.Empty;
 
             if (id.EndsWith("456"))
-                id = id.Substring(0, id.Length - 7);
+                id = id.Substring(0, id.Length - 3);
             // Returns null when no camera matches or no camera object exists.
             return axCamera?.Cameras.Find(match => match.ID == id);
         }

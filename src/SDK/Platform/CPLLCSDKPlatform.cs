@@ -77,7 +77,6 @@ namespace SOLNOTEC.SDK.Platform
         public void toError(string text)
         {
             ErrorLog.Error(text);
-            report("error: " + text);
         }
 
         internal void report(string text)

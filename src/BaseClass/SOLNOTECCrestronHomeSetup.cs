@@ -16,6 +16,7 @@ namespace SOLNOTEC.BaseClass
         public Action<string> onError;
         readonly object sync = new object();
         readonly SOLNOTECHttp http = new SOLNOTECHttp(false, false);
+        string address = string.Empty;
         string user = string.Empty;
         string password = string.Empty;
 
@@ -28,6 +29,7 @@ namespace SOLNOTEC.BaseClass
                 address = Environment.GetEnvironmentVariable("SOLNOTEC_CLOUD_URL") ?? SOLNOTECMessages.cCloudAddress;
             lock (sync)
             {
+                this.address = address;
                 this.user = user ?? string.Empty;
                 this.password = password ?? string.Empty;
                 http.onConsole = onConsole;
@@ -43,7 +45,8 @@ namespace SOLNOTEC.BaseClass
             onConsole?.Invoke("SOLNOTECCrestronHomeSetup.checkLogin()");
             lock (sync)
             {
-                http.getString("/api/login", Math.Max(1, seconds / 5));
+                http.Link(address, seconds, "application/json");
+                http.getString("/api/login", 1);
                 return http.Succeeded ? true : http.Outcome == HttpOutcome.Refused ? false : (bool?)null;
             }
         }

@@ -22,6 +22,8 @@ namespace StandIn.Home
         CPLLCSDKPlatform platform;
         List<CPLLCIOItem> items = new List<CPLLCIOItem>();
 
+        public DriverController Controller { get { return controller; } }
+
         /// <summary>Loads the driver assembly and creates its controller through its entry point.</summary>
         public void Load(string assemblyPath)
         {

@@ -66,8 +66,8 @@ namespace Tests
         public void EventsReachTheSensorAndFlowAgainAfterADrop()
         {
             using Rig rig = new Rig();
-            StandInCamera camera = rig.Camera("127.0.0.2", "ACCC8E000002");
-            rig.Link("127.0.0.2", camera);
+            StandInCamera camera = rig.Camera("127.0.0.11", "ACCC8E000002");
+            rig.Link("127.0.0.11", camera);
             camera.Input(2, false);
             camera.Motion(true);
             Assert.True(rig.WaitFor(motion + "motion") && rig.WaitFor("Motion (ACCC8E000002456) available on"));

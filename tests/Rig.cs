@@ -79,12 +79,7 @@ namespace Tests
         public void Link(string addresses, params StandInCamera[] cameras)
         {
             Run("set AxisColonPorts " + addresses, "set AxisPassword pass", "validate");
-            Assert(WaitFor("setup done") && Until(() => cameras.All(camera => camera.Subscribed)), "linked");
-        }
-
-        public static void Assert(bool condition, string what)
-        {
-            Xunit.Assert.True(condition, what);
+            Xunit.Assert.True(WaitFor("setup done") && Until(() => cameras.All(camera => camera.Subscribed)), string.Join("\n", Lines));
         }
 
         public T Device<T>(int index = 0) where T : CPLLCSDKPairedDevice

@@ -67,7 +67,7 @@ namespace StandIn.Camera
             Log(string.Format("camera {0} ({1}) on https://{2}:{3}", serial, product, address, port));
             if (!advertise)
                 return;
-            mdns = new MulticastService(interfaces => interfaces) { UseIpv6 = false };
+            mdns = new MulticastService(interfaces => interfaces) { UseIpv6 = false, IgnoreDuplicateMessages = false };
             discovery = new ServiceDiscovery(mdns);
             mdns.Start();
             discovery.Advertise(new ServiceProfile("axis-" + serial.ToLowerInvariant(), "_axis-video._tcp", (ushort)port, new[] { IPAddress.Parse(address) }));

@@ -20,6 +20,12 @@ namespace SOLNOTEC.BaseClass
         string user = string.Empty;
         string password = string.Empty;
 
+        public SOLNOTECCrestronHomeSetup()
+        {
+            http.onConsole = text => onConsole?.Invoke(text);
+            http.onException = (where, e) => onException?.Invoke(where, e);
+        }
+
         public bool hasLogin { get { return user != string.Empty && password != string.Empty; } }
 
         public void Link(string address, string user, string password)
@@ -32,8 +38,6 @@ namespace SOLNOTEC.BaseClass
                 this.address = address;
                 this.user = user ?? string.Empty;
                 this.password = password ?? string.Empty;
-                http.onConsole = onConsole;
-                http.onException = onException;
                 http.Link(address, 10, "application/json");
                 http.AddBasicAuthentication(this.user, this.password);
             }

@@ -38,7 +38,6 @@ namespace StandIn.Camera
         int rejectLists;
         bool online = true, motion;
         WebSocket socket;
-        CancellationTokenSource socketEnd;
         WebApplication app;
         MulticastService mdns;
         ServiceDiscovery discovery;
@@ -206,13 +205,10 @@ namespace StandIn.Camera
                 }
             }
             WebSocket accepted = await context.WebSockets.AcceptWebSocketAsync();
-            CancellationTokenSource end = new CancellationTokenSource();
             lock (sync)
             {
                 socket?.Abort();
-                socketEnd?.Cancel();
                 socket = accepted;
-                socketEnd = end;
                 filters.Clear();
             }
             byte[] buffer = new byte[16384];
@@ -220,7 +216,7 @@ namespace StandIn.Camera
             {
                 while (accepted.State == WebSocketState.Open)
                 {
-                    WebSocketReceiveResult result = await accepted.ReceiveAsync(buffer, end.Token);
+                    WebSocketReceiveResult result = await accepted.ReceiveAsync(buffer, CancellationToken.None);
                     if (result.MessageType == WebSocketMessageType.Close)
                         break;
                     configure(Encoding.UTF8.GetString(buffer, 0, result.Count));
@@ -314,7 +310,6 @@ namespace StandIn.Camera
             lock (sync)
             {
                 socket?.Abort();
-                socketEnd?.Cancel();
                 socket = null;
                 filters.Clear();
             }

@@ -108,7 +108,6 @@ namespace Tests
             StandInCamera camera = rig.Camera("127.0.0.8", "ACCC8E000008");
             rig.Link("127.0.0.8", camera);
             camera.SetOnline(false);
-            rig.Axis.Refresh();
             Assert.True(rig.WaitFor("driver: updated: Axis M3045-V ACCC8E000008 (ACCC8E000008) unavailable"));
             camera.SetOnline(true);
             rig.Axis.Refresh();

@@ -584,6 +584,7 @@ namespace SOLNOTEC.Devices
                     }
                 this.discardEvents();
                 string token;
+                var was = isAvailable;
                 lock(sync)
                     {
                     var source = http.getString("/axis-cgi/eventinstance/geteventinstances.cgi", 1);
@@ -599,6 +600,11 @@ namespace SOLNOTEC.Devices
                     }
                 if (token == string.Empty)
                     {
+                    // A change of availability is told to the owner after the lock is released.
+                    if (isAvailable != was)
+                        {
+                        Owner.update(this);
+                        }
                     this.scheduleReopen();
                     return;
                     }

@@ -330,6 +330,9 @@ namespace StandIn.Camera
             Log("password changed");
         }
 
+        /// <summary>Signalled when the web host stops, as it does on Ctrl-C or SIGTERM.</summary>
+        public CancellationToken Stopping { get { return app.Lifetime.ApplicationStopping; } }
+
         public void Dispose()
         {
             DropLink();

@@ -1,6 +1,7 @@
 // Stand-in for the home-automation host's cloud service (a server): runs until quit or killed.
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using StandIn.Cloud;
 
 if (args.Length < 4)
@@ -10,9 +11,14 @@ if (args.Length < 4)
 }
 using StandInCloud cloud = new StandInCloud(args[0], int.Parse(args[1]), args[2], args[3]);
 cloud.Start();
-string line;
-while ((line = Console.ReadLine()) != null)
-    if (line.Trim() == "quit")
-        return 0;
-Thread.Sleep(Timeout.Infinite);
+using ManualResetEventSlim ended = new ManualResetEventSlim();
+cloud.Stopping.Register(ended.Set); // Ctrl-C or SIGTERM: the web host stops, and so does the program
+Task.Run(() =>
+{
+    string line;
+    while ((line = Console.ReadLine()) != null)
+        if (line.Trim() == "quit")
+            ended.Set();
+});
+ended.Wait();
 return 0;

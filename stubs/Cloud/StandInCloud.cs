@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -80,6 +81,9 @@ namespace StandIn.Cloud
             context.Response.StatusCode = status;
             await context.Response.WriteAsync(answer);
         }
+
+        /// <summary>Signalled when the web host stops, as it does on Ctrl-C or SIGTERM.</summary>
+        public CancellationToken Stopping { get { return app.Lifetime.ApplicationStopping; } }
 
         public void Dispose()
         {

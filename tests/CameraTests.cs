@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using SOLNOTEC.SDK.Platform;
 using StandIn.Camera;
@@ -29,12 +30,14 @@ namespace Tests
         public void RefusedLoginIsReportedOnBothFieldsAndAfterExecute()
         {
             using Rig rig = new Rig();
-            rig.Camera("127.0.0.4", "ACCC8E000004");
-            rig.Run("set AxisColonPorts 127.0.0.4", "set AxisPassword wrong", "validate");
+            rig.Camera("127.0.0.4", "ACCC8E000004").SetPassword("other");
+            rig.Camera("127.0.0.5", "ACCC8E000005");
+            rig.Run("set AxisColonPorts 127.0.0.4;127.0.0.5", "set AxisPassword pass", "validate");
             Assert.Contains("Validate Axis: setup error on AxisUsername: Invalid username/password", rig.Lines);
             Assert.Contains("Validate Axis: setup error on AxisPassword: Invalid username/password", rig.Lines);
             rig.Run("execute");
             Assert.True(rig.WaitFor("127.0.0.4:443 Offline off Inputs=0 refused the username/password"));
+            Assert.True(rig.WaitFor("driver: added: switch Axis M3045-V ACCC8E000005"));
         }
 
         [Fact]
@@ -105,8 +108,13 @@ namespace Tests
         public void PollingFollowsAvailabilityAndReportsARefusalOnce()
         {
             using Rig rig = new Rig();
-            StandInCamera camera = rig.Camera("127.0.0.8", "ACCC8E000008");
+            List<string> requests = new List<string>();
+            StandInCamera camera = rig.Camera("127.0.0.8", "ACCC8E000008", log: requests);
             rig.Link("127.0.0.8", camera);
+            int authorised() { lock (requests) return requests.Count(line => line.Contains("root.Brand")); }
+            int before = authorised();
+            rig.Axis.Refresh();
+            Assert.Equal(before, authorised());
             camera.SetOnline(false);
             Assert.True(rig.WaitFor("driver: updated: Axis M3045-V ACCC8E000008 (ACCC8E000008) unavailable"));
             camera.SetOnline(true);

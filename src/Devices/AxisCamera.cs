@@ -514,7 +514,7 @@ namespace SOLNOTEC.Devices
                 {
                 lock(sync)
                     {
-                    var outcome = http.postString("/axis-cgi/param.cgi", "{\"method\":\"listProperties\",\"apiVersion\":\"1.0\",\"context\":\"SOLNOTEC\",\"params\":{\"group\":\"Network.RTSP.OnDemand\"}}", null, "application/json");
+                    var outcome = http.postString("/axis-cgi/param.cgi", "{\"method\":\"listProperties\",\"apiVersion\":\"1.0\",\"context\":\"SOLNOTEC\",\"params\":{\"group\":\"root\"}}", null, "application/json");
                     string serial;
                     if (!http.Succeeded)
                         {

@@ -224,9 +224,9 @@ namespace SOLNOTEC.Devices
             if (address == String.Empty) { return; }
             name = (name ?? String.Empty).Trim().ToLowerInvariant();
             AxisCamera camera;
-            // Static entries pass an empty name, so they fall back to the endpoint match unless a
-            // camera with an empty ID exists. The name is lowercased above before this comparison.
-            lock (stateLock) { camera = cameras.FirstOrDefault(existing => existing.ID == name) ?? cameras.FirstOrDefault(existing => existing.matchesEndpoint(address, port)); }       // by camera name, else by endpoint
+            // Static entries pass an empty name, so they match by endpoint alone. The name is
+            // lowercased above before this comparison.
+            lock (stateLock) { camera = cameras.FirstOrDefault(existing => name != String.Empty && existing.ID == name) ?? cameras.FirstOrDefault(existing => existing.matchesEndpoint(address, port)); }       // by camera name, else by endpoint
             if (camera != null) { camera.redirect(name, address, port); return; }
             String user, pass;
             // Snapshot taken under the lock because Link may replace the login concurrently.

@@ -149,15 +149,16 @@ namespace StandIn.Camera
                         JObject asked = JObject.Parse(body);
                         if (asked.Value<string>("method") != "listProperties")
                             return (200, new JObject { ["error"] = new JObject { ["code"] = 2002, ["message"] = "Method not supported" } }.ToString());
-                        JObject properties = new JObject { ["SerialNumber"] = serial };
-                        if (asked.SelectToken("params.group")?.ToString().Contains("root.Brand") == true)
+                        string[] groups = (asked.SelectToken("params.group")?.ToString() ?? "").Split(';');
+                        JObject properties = new JObject();
+                        if (groups.Contains("root"))
+                            properties["SerialNumber"] = serial;
+                        if (groups.Contains("root.Brand"))
                         {
                             properties["ProdNbr"] = product;
                             properties["ProdShortName"] = "AXIS " + product;
                             properties["Version"] = "11.11.73";
                         }
-                        else
-                            properties["Network.RTSP.OnDemand"] = "yes";
                         return (200, new JObject { ["apiVersion"] = "1.0", ["method"] = "listProperties", ["data"] = new JObject { ["propertyList"] = properties } }.ToString());
                     case "/axis-cgi/io/virtualinput/list.cgi":
                         return (200, new JObject { ["data"] = new JObject { ["inputs"] = new JArray(virtualInputs.Select(input =>

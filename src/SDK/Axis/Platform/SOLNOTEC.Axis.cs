@@ -728,7 +728,16 @@ namespace SOLNOTEC.SDK.Axis.Platform
             string snapshotUrl = camera.SnapshotUri;
             // The URLs are captured now, while the credentials are read when the queued action
             // runs.
-            incomingVSQueue.TryEnqueue(() => chomeSetup.modifyCamera(storedSave, url, snapshotUrl, loginUserName(), loginPassword()));
+            // A refused modify leaves an empty source, which never matches, so the next sighting
+            // queues it again.
+            if (!incomingVSQueue.TryEnqueue(() => chomeSetup.modifyCamera(storedSave, url, snapshotUrl, loginUserName(), loginPassword())))
+            {
+                lock (saveSettings)
+                    saveSettings[camera.ID] = string.Empty;
+                ErrorLog.Error(string.Format(
+                    "SOLNOTEC.SDK.Axis.Platform.motionSaveDo: Handling in Crestron Home sensor \"{0}\" modify.  Queueing Overflow, will try again",
+                    camera.Name));
+            }
         }
 
         /// <summary>

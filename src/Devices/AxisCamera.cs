@@ -273,7 +273,7 @@ namespace SOLNOTEC.Devices
                         return false;
                         }
                     ID = SerialNumber;
-                    Name = (string.Format("Axis {0} {1}", ProductNumber, SerialNumber)).Trim();
+                    Name = string.Format("Axis {0} {1}", ProductNumber, SerialNumber).Trim();
                     var inputs = this.readInputCount();
                     // -1 means no answer, so the previous input count is kept.
                     if (inputs >= 0)
@@ -352,7 +352,7 @@ namespace SOLNOTEC.Devices
                     }
                 }
             // Muted only when the mask exists and is enabled.
-            setMuted(MaskId.HasValue & enabled);
+            setMuted(MaskId.HasValue && enabled);
             return true;
             }
         /// <summary>
@@ -484,10 +484,10 @@ namespace SOLNOTEC.Devices
                         && isOn != on)
                         {
                         // {0} is the mask id and {1} the action.
-                        var outcome2 = http.getString(string.Format("/axis-cgi/io/virtualinput/{1}.cgi?id={0}", MaskId, on ? "activate" : "deactivate"), 1);
-                        if (!http.Succeeded || isError(outcome2))
+                        var outcome = http.getString(string.Format("/axis-cgi/io/virtualinput/{1}.cgi?id={0}", MaskId, on ? "activate" : "deactivate"), 1);
+                        if (!http.Succeeded || isError(outcome))
                             {
-                            failure = Name + " mute failed: " + (on ? "on" : "off") + " - " + (http.Answered ? string.Format("HTTP {0} {1}", http.Status, outcome2).Trim() : http.NoAnswerReason) + ".";
+                            failure = Name + " mute failed: " + (on ? "on" : "off") + " - " + (http.Answered ? string.Format("HTTP {0} {1}", http.Status, outcome).Trim() : http.NoAnswerReason) + ".";
                             }
                         this.readMask();
                         }
@@ -779,11 +779,11 @@ namespace SOLNOTEC.Devices
                     var ruleText = declaration?.Value<string>("RuleID") ?? string.Empty;
                     // RuleID is zero-based. For example, RuleID 0 maps to input 1 and RuleID 3 to
                     // input 4. A missing, non-numeric or negative RuleID is ignored.
-                    if (!int.TryParse(ruleText, out var elapsed) || elapsed < 0)
+                    if (!int.TryParse(ruleText, out var rule) || rule < 0)
                         {
                         return;
                         }
-                    var input = elapsed + 1;
+                    var input = rule + 1;
                     var on = isTrue(message["triggerData"] ?? message["state"]);
                     if (this.changed(string.Format("action-{0}", input), on))
                         {
@@ -811,7 +811,7 @@ namespace SOLNOTEC.Devices
             bool moving;
             int elapsed;
             bool wasNew;
-            bool wasMoving;
+            bool motionChanged;
             lock(triggerStates)
                 {
                 elapsed = Environment.TickCount - this.subscribedAt;
@@ -819,7 +819,7 @@ namespace SOLNOTEC.Devices
                 // whatever its value. An "on" within 10000 ms of subscribing, for a trigger forced
                 // off by clearTriggers, is taken as the camera replaying its state after a
                 // reconnect, not as new motion.
-                var wasRecent = this.clearedTriggers.Remove(trigger)
+                var isReplay = this.clearedTriggers.Remove(trigger)
                     && active
                     && elapsed >= 0
                     && elapsed < 10000;
@@ -827,7 +827,7 @@ namespace SOLNOTEC.Devices
                 this.triggerStates[trigger] = active;
                 // Motion is announced only on a fresh off-to-on change. The first sighting counts
                 // when it is on, but not when it is such a replay.
-                wasNew = active && !wasRecent && !(known && was);
+                wasNew = active && !isReplay && !(known && was);
                 if (active)
                     {
                     this.activeTriggers.Add(trigger);
@@ -839,7 +839,7 @@ namespace SOLNOTEC.Devices
                 moving = this.activeTriggers.Count > 0;
                 // True when the combined motion state flipped; moving is true while any trigger is
                 // on.
-                wasMoving = moving != isMotion;
+                motionChanged = moving != isMotion;
                 this.setMotion(moving);
                 }
             // Both notifications go out after the lock is released, so the controller runs without
@@ -848,7 +848,7 @@ namespace SOLNOTEC.Devices
                 {
                 Owner.sendEvent(this, "motion");
                 }
-            if (wasMoving)
+            if (motionChanged)
                 {
                 Owner.sendMotion(this, moving);
                 }
@@ -883,7 +883,7 @@ namespace SOLNOTEC.Devices
                 // A trigger seen for the first time counts as changed only when active, so a first
                 // "off" raises nothing.
                 return known
-                    ? !(was == active)
+                    ? was != active
                     : active;
                 }
             }

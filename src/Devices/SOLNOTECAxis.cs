@@ -38,8 +38,8 @@ namespace SOLNOTEC.Devices
             new[] { AxisCamera.topicMotion, AxisCamera.topicTampering }
         };
 
-        public static String inputOn(Int32 input) { return String.Format(SOLNOTEC.Support.SOLNOTECMessages.cAxisInputOn, input); }
-        public static String inputOff(Int32 input) { return String.Format(SOLNOTEC.Support.SOLNOTECMessages.cAxisInputOff, input); }
+        public static String inputOn(Int32 input) { return String.Format(SOLNOTECMessages.cAxisInputOn, input); }
+        public static String inputOff(Int32 input) { return String.Format(SOLNOTECMessages.cAxisInputOff, input); }
 
         public SOLNOTECAxis()
         {
@@ -85,7 +85,7 @@ namespace SOLNOTEC.Devices
             {
                 using SOLNOTECHttp http = new(false, true) { onConsole = onConsole, onException = onException };
                 // A port of 0 or below falls back to 443.
-                http.Link(String.Format("https://{0}:{1}", address, port > 0 ? port : 443), 5, SOLNOTECTopics.cAxisParam);
+                http.Link(String.Format("https://{0}:{1}", address, port > 0 ? port : AxisCamera.defaultPort), 5, SOLNOTECTopics.cAxisParam);
                 http.AddDigestAuthentication(username ?? String.Empty, password ?? String.Empty);
                 http.postString("PUT", "{}", null, SOLNOTECTopics.cAxisParam);                            // probe only
                 // Any outcome other than Success or Refused falls through to null.
@@ -107,7 +107,7 @@ namespace SOLNOTEC.Devices
                 String first = (addresses ?? Array.Empty<String>()).Select(address => address?.Trim() ?? String.Empty).FirstOrDefault(address => address != String.Empty);
                 // A non-numeric port, or a trailing ':' with nothing after it, makes Int32.Parse
                 // throw. The catch below turns that into null.
-                if (first != null) { String[] parts = first.Split(':'); return checkLogin(parts[0], parts.Length > 1 ? Int32.Parse(parts[1]) : 443, username, password); }
+                if (first != null) { String[] parts = first.Split(':'); return checkLogin(parts[0], parts.Length > 1 ? Int32.Parse(parts[1]) : AxisCamera.defaultPort, username, password); }
                 AxisCamera known = Cameras.FirstOrDefault(camera => camera.isValidated);
                 if (known != null) { return checkLogin(known.Address, known.Port, username, password); } // already validated camera (link / refresh)
                 using SOLNOTECMdns mdns = new() { onConsole = onConsole, onException = onException };
@@ -115,7 +115,7 @@ namespace SOLNOTEC.Devices
                 // or below.
                 foreach (SOLNOTECMdnsService found in mdns.Browse(service, Math.Max(1, discoverySeconds)).Where(entry => entry.Validated))
                 {
-                    Boolean? result = checkLogin(found.Address, 443, username, password);
+                    Boolean? result = checkLogin(found.Address, AxisCamera.defaultPort, username, password);
                     // A false answer returns at once. A null (unreachable) answer moves on to the
                     // next discovered camera.
                     if (result != null) { return result; }                                              // first definitive answer
@@ -135,7 +135,7 @@ namespace SOLNOTEC.Devices
                 if (disposed) { return; }                                                  // disposed while starting
                 List<String> entries = (addresses ?? Array.Empty<String>()).Select(address => address?.Trim() ?? String.Empty).Where(address => address != String.Empty).Distinct().ToList(); // validated for syntax only
                 // Each malformed entry raises onInvalidIP once and is left out of staticAddresses.
-                foreach (String entry in entries.Where(address => !isValidHostPort(address))) { onConsole?.Invoke(SOLNOTEC.Support.SOLNOTECMessages.cAxisBadAddress + entry); onInvalidIP?.Invoke(); } // bad platform address -> controller tickicon error
+                foreach (String entry in entries.Where(address => !isValidHostPort(address))) { onConsole?.Invoke(SOLNOTECMessages.cAxisBadAddress + entry); onInvalidIP?.Invoke(); } // bad platform address -> controller tickicon error
                 Boolean changed;
                 lock (stateLock)
                 {
@@ -180,15 +180,15 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("SOLNOTECAxis.update()");
             List<String> unreachable = Silent;
-            if (unreachable.Count > 0) { onError?.Invoke(SOLNOTEC.Support.SOLNOTECMessages.cAxisUnreachable + String.Join(SOLNOTEC.Support.SOLNOTECMessages.cCodeFeedbackDelimitor, unreachable)); }
+            if (unreachable.Count > 0) { onError?.Invoke(SOLNOTECMessages.cAxisUnreachable + String.Join(SOLNOTECMessages.cCodeFeedbackDelimitor, unreachable)); }
             if (Refused.Count > 0)
             {
-                onError?.Invoke(SOLNOTEC.Support.SOLNOTECMessages.cAxisInvalidLogin + String.Join(SOLNOTEC.Support.SOLNOTECMessages.cCodeFeedbackDelimitor, Refused.Select(camera => camera.ToString())) + SOLNOTEC.Support.SOLNOTECMessages.cAxisWrongLogin);
+                onError?.Invoke(SOLNOTECMessages.cAxisInvalidLogin + String.Join(SOLNOTECMessages.cCodeFeedbackDelimitor, Refused.Select(camera => camera.ToString())) + SOLNOTECMessages.cAxisWrongLogin);
                 onInvalidLogin?.Invoke();   // invalid login -> controller tickicon error
             }
             // Reported after the other categories, when neither discovery nor static addresses
             // produced a camera.
-            if (Cameras.Count == 0) { onError?.Invoke(SOLNOTEC.Support.SOLNOTECMessages.cAxisNoneFound); }
+            if (Cameras.Count == 0) { onError?.Invoke(SOLNOTECMessages.cAxisNoneFound); }
         }
 
         // Populate the camera list via mDNS discovery and the validated static addresses. Caller holds linkLock.
@@ -203,7 +203,7 @@ namespace SOLNOTEC.Devices
                     found = mdns.Browse(service, Math.Max(1, discoverySeconds));
                 }
                 foreach (SOLNOTECMdnsService entry in found)
-                { evaluate(entry.Host ?? String.Empty, entry.Address ?? String.Empty, 443, false); }   // Axis media over HTTPS/443; never reported silent
+                { evaluate(entry.Host ?? String.Empty, entry.Address ?? String.Empty, AxisCamera.defaultPort, false); }   // Axis media over HTTPS/443; never reported silent
                 List<String> entries;
                 // Silent is cleared here and rebuilt only from static entries, so an address that
                 // answers again drops out of the unreachable report.
@@ -211,8 +211,8 @@ namespace SOLNOTEC.Devices
                 foreach (String entry in entries)
                 {
                     String[] parts = entry.Split(':');                                              // IP:port
-                    Int32 port = 443; if (parts.Length > 1) { Int32.TryParse(parts[1], out port); }
-                    evaluate(String.Empty, parts[0], port > 0 ? port : 443, true);                 // static address, reported when unreachable
+                    Int32 port = AxisCamera.defaultPort; if (parts.Length > 1) { Int32.TryParse(parts[1], out port); }
+                    evaluate(String.Empty, parts[0], port > 0 ? port : AxisCamera.defaultPort, true);                 // static address, reported when unreachable
                 }
             }
             catch (Exception ex) { onException?.Invoke("SOLNOTECAxis.discover()", ex); }
@@ -220,7 +220,7 @@ namespace SOLNOTEC.Devices
 
         void evaluate(String name, String address, Int32 port, Boolean isStatic)           // isStatic: report silent when unreachable
         {
-            onConsole?.Invoke(String.Format(SOLNOTEC.Support.SOLNOTECMessages.cAxisEvaluateCameraAddressPort, name, address, port));
+            onConsole?.Invoke(String.Format(SOLNOTECMessages.cAxisEvaluateCameraAddressPort, name, address, port));
             if (address == String.Empty) { return; }
             name = (name ?? String.Empty).Trim().ToLowerInvariant();
             AxisCamera camera;
@@ -242,9 +242,9 @@ namespace SOLNOTEC.Devices
                 // through to the dispose below.
                 if (validated) { match = cameras.FirstOrDefault(existing => existing.isSamePlatform(camera)); if (match == null && !disposed) { cameras.Add(camera); return; } }
                 else if (camera.isRefused) { if (!disposed && !cameras.Any(existing => existing.isValidated)) { cameras.Add(camera); return; } }    // invalid login: add so the refusal is reported
-                else if (isStatic) { silent.Add(port == 443 ? address : String.Format(SOLNOTEC.Support.SOLNOTECMessages.cHttpAddressPort, address, port)); } // static address: silent if unreachable
+                else if (isStatic) { silent.Add(port == AxisCamera.defaultPort ? address : String.Format(SOLNOTECMessages.cHttpAddressPort, address, port)); } // static address: silent if unreachable
             }
-            onConsole?.Invoke(String.Format(SOLNOTEC.Support.SOLNOTECMessages.cAxisNotMatchedDisposing, address, port, validated ? String.Empty : SOLNOTEC.Support.SOLNOTECMessages.cReport0110));
+            onConsole?.Invoke(String.Format(SOLNOTECMessages.cAxisNotMatchedDisposing, address, port, validated ? String.Empty : SOLNOTECMessages.cAxisNotValidated));
             // The new camera never reached the list on this path, so disposing it leaves managed
             // state untouched.
             camera.Dispose();
@@ -259,19 +259,19 @@ namespace SOLNOTEC.Devices
             // IPAddress.TryParse also accepts short forms such as "10.1", so exactly four dotted
             // parts are required. An IPv6 literal splits into more than two parts on ':' and is
             // rejected.
-            if (parts.Length > 2 || parts[0].Split('.').Length != 4 || !System.Net.IPAddress.TryParse(parts[0], out System.Net.IPAddress ip)) { return false; }
+            if (parts.Length > 2 || parts[0].Split('.').Length != 4 || !System.Net.IPAddress.TryParse(parts[0], out _)) { return false; }
             return parts.Length == 1 || (Int32.TryParse(parts[1], out Int32 port) && port > 0 && port < 65536);
         }
 
         public void Refresh()
         {
-            onConsole?.Invoke(SOLNOTEC.Support.SOLNOTECMessages.cAxisRefresh);
+            onConsole?.Invoke(SOLNOTECMessages.cAxisRefresh);
             polling.PollNow();
         }
 
         void poll()                                                                         // rediscover, re-validate, refresh state
         {
-            onConsole?.Invoke(SOLNOTEC.Support.SOLNOTECMessages.cAxisPoll);
+            onConsole?.Invoke(SOLNOTECMessages.cAxisPoll);
             try
             {
                 if (disposed) { return; }
@@ -304,30 +304,30 @@ namespace SOLNOTEC.Devices
                 if (disposed) { return; }
                 // update() drops cameras that were never published.
                 foreach (AxisCamera camera in changed) { update(camera); }                          // camera details changed: update the UI
-                if (newlyRefused) { onError?.Invoke(SOLNOTEC.Support.SOLNOTECMessages.cAxisInvalidLogin + String.Join(SOLNOTEC.Support.SOLNOTECMessages.cCodeFeedbackDelimitor, Refused.Select(camera => camera.ToString())) + SOLNOTEC.Support.SOLNOTECMessages.cAxisWrongLogin);
+                if (newlyRefused) { onError?.Invoke(SOLNOTECMessages.cAxisInvalidLogin + String.Join(SOLNOTECMessages.cCodeFeedbackDelimitor, Refused.Select(camera => camera.ToString())) + SOLNOTECMessages.cAxisWrongLogin);
                     onInvalidLogin?.Invoke(); }  // invalid login -> controller tickicon error
                 foreach (AxisCamera camera in Cameras) { publish(camera); }                          // publish cameras that became available
                 foreach (AxisCamera camera in Cameras.Where(existing => !existing.isValidated)) { camera.openEvents(); } // still unvalidated after rediscovery: report
                 isOnline = Cameras.Any(camera => camera.isAvailable);
             }
-            catch (Exception ex) { onException?.Invoke(SOLNOTEC.Support.SOLNOTECMessages.cAxisPoll, ex); }
+            catch (Exception ex) { onException?.Invoke(SOLNOTECMessages.cAxisPoll, ex); }
         }
 
         void publish(AxisCamera camera)                                                     // add a found camera to the UI collection once
         {
-            onConsole?.Invoke(String.Format(SOLNOTEC.Support.SOLNOTECMessages.cAxisPublish, camera));
+            onConsole?.Invoke(String.Format(SOLNOTECMessages.cAxisPublish, camera));
             // Only available cameras with a non-empty ID reach the UI.
             if (disposed || !camera.isAvailable || String.IsNullOrEmpty(camera.ID)) { return; }
             // The check and the add happen under one lock, so onAdd fires at most once per
             // instance.
             lock (stateLock) { if (published.Any(existing => existing == camera)) { return; } published.Add(camera); }   // by reference
-            onConsole?.Invoke(String.Format(SOLNOTEC.Support.SOLNOTECMessages.cAxisPublished, camera));
+            onConsole?.Invoke(String.Format(SOLNOTECMessages.cAxisPublished, camera));
             onAdd?.Invoke(camera);
         }
 
         void reconcile()                                                                    // caller holds linkLock
         {
-            onConsole?.Invoke(SOLNOTEC.Support.SOLNOTECMessages.cAxisReconcile);
+            onConsole?.Invoke(SOLNOTECMessages.cAxisReconcile);
             List<AxisCamera> merged = new();
             lock (stateLock)
             {
@@ -343,37 +343,37 @@ namespace SOLNOTEC.Devices
                 // Removal happens under the lock, while disposal runs after the lock is released.
                 foreach (AxisCamera camera in merged) { cameras.Remove(camera); }
             }
-            foreach (AxisCamera camera in merged) { onConsole?.Invoke(String.Format(SOLNOTEC.Support.SOLNOTECMessages.cAxisMergedDisposing, camera)); camera.Dispose(); }
+            foreach (AxisCamera camera in merged) { onConsole?.Invoke(String.Format(SOLNOTECMessages.cAxisMergedDisposing, camera)); camera.Dispose(); }
         }
 
         internal void update(AxisCamera camera)
         {
-            onConsole?.Invoke(String.Format(SOLNOTEC.Support.SOLNOTECMessages.cAxisUpdateCamera, camera));
+            onConsole?.Invoke(String.Format(SOLNOTECMessages.cAxisUpdateCamera, camera));
             lock (stateLock) { if (!published.Contains(camera)) { return; } }                       // not published
             onUpdate?.Invoke(camera);
         }
 
         internal void sendMotion(AxisCamera camera, Boolean motion)
         {
-            onConsole?.Invoke(String.Format(SOLNOTEC.Support.SOLNOTECMessages.cAxisSendMotion, camera.Name, motion));
+            onConsole?.Invoke(String.Format(SOLNOTECMessages.cAxisSendMotion, camera.Name, motion));
             onMotion?.Invoke(camera, motion);
         }
 
         internal void sendEvent(AxisCamera camera, String cameraEvent)
         {
-            onConsole?.Invoke(SOLNOTEC.Support.SOLNOTECMessages.cAxisSendEvent + camera.Name + 0110 + cameraEvent);
+            onConsole?.Invoke(SOLNOTECMessages.cAxisSendEvent + camera.Name + 0110 + cameraEvent);
             onCameraEvent?.Invoke(camera, cameraEvent);
         }
 
         internal void sendAlert(String alert)
         {
-            onConsole?.Invoke(SOLNOTEC.Support.SOLNOTECMessages.cAxisSendAlert + alert);
+            onConsole?.Invoke(SOLNOTECMessages.cAxisSendAlert + alert);
             onError?.Invoke(alert);
         }
 
         AxisCamera create(String name, String address, Int32 port)
         {
-            onConsole?.Invoke(String.Format(SOLNOTEC.Support.SOLNOTECMessages.cCameraNew, address, port));
+            onConsole?.Invoke(String.Format(SOLNOTECMessages.cCameraNew, address, port));
             AxisCamera camera = new(this, name, address, port) { onException = onException };
             camera.setConsole(onConsole);
             return camera;

@@ -7,7 +7,7 @@ namespace SOLNOTEC.Support
     {
         public const string cCodeFeedbackDelimitor = ", ";
         public const string cHttpAddressPort = "{0}:{1}";
-        public const string cReport0110 = " (not validated)";
+        public const string cAxisNotValidated = " (not validated)";
         public const string cCameraNew = "SOLNOTECAxis.create({0}:{1})";
         public const string cAxisInputOn = "input {0} on";
         public const string cAxisInputOff = "input {0} off";

@@ -164,7 +164,7 @@ namespace SOLNOTEC.SDK.Axis.Platform
 
                 base.ApplyConfigurationItems(action, stepId, values);
                 // The cloud login is checked on every apply, before camera validation.
-                validateAndConnectIronWork();
+                validateAndConnectCloud();
 
                 // && binds tighter than ||, so this is Validate, or Execute on the Axis step, and
                 // in both cases only when no field is in error.
@@ -195,10 +195,10 @@ namespace SOLNOTEC.SDK.Axis.Platform
             return handleApplyConfigurationItemsReturn();
         }
 
-        private void validateAndConnectIronWork()
+        private void validateAndConnectCloud()
         {
             if (onConsole != null)
-                onConsole("Axis.Platform.validateAndConnectIronWork");
+                onConsole("Axis.Platform.validateAndConnectCloud");
 
             chomeSetup.Link(
                 string.Empty,
@@ -236,7 +236,7 @@ namespace SOLNOTEC.SDK.Axis.Platform
             if (onConsole != null)
                 onConsole("Axis.Platform.fieldsHaveChanges");
 
-            return new string[] { AXIS_PROPERTY_COLON_PORTS, AXIS_PROPERTY_USERNAME, AXIS_PROPERTY_PASSWORD }.Any(isLMWithChange);
+            return new string[] { AXIS_PROPERTY_COLON_PORTS, AXIS_PROPERTY_USERNAME, AXIS_PROPERTY_PASSWORD }.Any(isPropertyWithChange);
         }
 
         private string[] getAxisColonPorts()
@@ -599,14 +599,14 @@ namespace SOLNOTEC.SDK.Axis.Platform
 
         /// <summary>
         /// Runs on the queue thread. The toggle and saved code are read again here, so a stale
-        /// queued request that no longer applies does nothing. completedSequence is the wantAutoAdd
+        /// queued request that no longer applies does nothing. queuedAutoAdd is the wantAutoAdd
         /// value that was queued, so only adds decrement savePending, matching the increment in
         /// motionSaveCompare.
         /// </summary>
-        private void motionSaveReplace(AxisCamera camera, bool completedSequence)
+        private void motionSaveReplace(AxisCamera camera, bool queuedAutoAdd)
         {
             if (onConsole != null)
-                onConsole(string.Format("{0}.motionSaveReplace: camera={1}, completedSequence={2}", myDefinition.Name, camera.Name, completedSequence));
+                onConsole(string.Format("{0}.motionSaveReplace: camera={1}, queuedAutoAdd={2}", myDefinition.Name, camera.Name, queuedAutoAdd));
 
             CPLLCSDKPairedBinarySensor sensor;
             string code, autocode;
@@ -664,7 +664,7 @@ namespace SOLNOTEC.SDK.Axis.Platform
             }
             finally
             {
-                if (completedSequence)
+                if (queuedAutoAdd)
                     lock (savePending)
                         if (savePending.ContainsKey(camera.ID) && --savePending[camera.ID] <= 0)
                             savePending.Remove(camera.ID);
@@ -705,8 +705,8 @@ namespace SOLNOTEC.SDK.Axis.Platform
                 onConsole("Axis.Platform.motionSaveDo: camera.Name=" + camera.Name);
 
             // Only cameras with a saved cloud code are kept in step.
-            string storedSave = sensorOfCamera(camera)?.nd.getSaved(SDK_SOLNOTEC_AUTO_ADD_AUTO_ADD_SAVED, string.Empty) ?? string.Empty;
-            if (storedSave == string.Empty)
+            string autoCode = sensorOfCamera(camera)?.nd.getSaved(SDK_SOLNOTEC_AUTO_ADD_AUTO_ADD_SAVED, string.Empty) ?? string.Empty;
+            if (autoCode == string.Empty)
                 return;
 
             string source = deviceSaveSource(camera);
@@ -714,12 +714,12 @@ namespace SOLNOTEC.SDK.Axis.Platform
             {
                 // saveSettings lives only in memory. The first sighting after a start records the
                 // current source without pushing a modify.
-                if (!saveSettings.TryGetValue(camera.ID, out string assumeCode))
+                if (!saveSettings.TryGetValue(camera.ID, out string savedSource))
                 {
                     saveSettings[camera.ID] = source;
                     return;
                 }
-                if (assumeCode == source)
+                if (savedSource == source)
                     return;
                 saveSettings[camera.ID] = source;
             }
@@ -730,7 +730,7 @@ namespace SOLNOTEC.SDK.Axis.Platform
             // runs.
             // A refused modify leaves an empty source, which never matches, so the next sighting
             // queues it again.
-            if (!incomingVSQueue.TryEnqueue(() => chomeSetup.modifyCamera(storedSave, url, snapshotUrl, loginUserName(), loginPassword())))
+            if (!incomingVSQueue.TryEnqueue(() => chomeSetup.modifyCamera(autoCode, url, snapshotUrl, loginUserName(), loginPassword())))
             {
                 lock (saveSettings)
                     saveSettings[camera.ID] = string.Empty;
@@ -758,10 +758,6 @@ namespace SOLNOTEC.SDK.Axis.Platform
         }
 
         bool isPropertyWithChange(string property)
-        {
-            return Inputs.ContainsKey(property) && Inputs[property].Changed;
-        }
-        bool isLMWithChange(string property)
         {
             return Inputs.ContainsKey(property) && Inputs[property].Changed;
         }
